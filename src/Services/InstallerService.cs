@@ -7,6 +7,7 @@ using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using DrariRio.Application;
+using DrariRio.Configuration;
 using DrariRio.Models;
 
 namespace DrariRio.Services
@@ -94,7 +95,7 @@ namespace DrariRio.Services
                 app.ExistsLocally = true;
                 app.State = AppUpdateState.Updated;
                 logService.Info(app.DisplayName + (isUpdate ? " atualizado" : " instalado") + " para " + app.AvailableVersion.Number);
-                Report(progress, app, "Atualizado", appIndex + 1, totalApps, 100, expectedBytes, expectedBytes);
+                Report(progress, app, "Atualizado", appIndex, totalApps, 100, expectedBytes, expectedBytes);
             }
             catch
             {
