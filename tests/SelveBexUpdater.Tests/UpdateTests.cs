@@ -57,21 +57,30 @@ public sealed class UpdateTests
     }
 
     [Fact]
-    public async Task UpdateWithBrokenZipFailsAndRollsBack()
+    public async Task UpdateThatFailsRollsBackToTheBackup()
     {
         host.WriteFile("/Update/Partido/versions.xml", "<versions><version number=\"2.0\" /></versions>");
         host.WriteFile("/Update/Partido/V2.0/install.xml", "<install />");
         host.WriteFile("/Update/Partido/V2.0/app.zip", "isto não é um zip");
         var appPath = InstallLocally("Partido", "1.0", "dados.txt", "antes");
         var partido = new AppInfo("Partido", "Partido", "Windows", "Desktop", "/Update/Partido", false);
+        host.WriteFile("/Update/Meio/versions.xml", "<versions><version number=\"2.0\" /></versions>");
+        host.WriteFile("/Update/Meio/V2.0/install.xml", "<install />");
+        host.WriteZip("/Update/Meio/V2.0/app.zip", "novo.txt", "novo", "version.txt/bloqueia", "version.txt não pode ser escrito");
+        var meioPath = host.Paths.GetApplicationPath("Meio");
+        Directory.CreateDirectory(meioPath);
+        File.WriteAllText(Path.Combine(meioPath, "dados.txt"), "antes");
+        var meio = new AppInfo("Meio", "Meio", "Windows", "Desktop", "/Update/Meio", false);
 
-        await UpdateAsync(new Reports(), partido);
+        await UpdateAsync(new Reports(), partido, meio);
 
         Assert.Equal(AppUpdateState.Failed, partido.State);
         Assert.False(string.IsNullOrWhiteSpace(partido.LastError));
         Assert.Equal(new[] { "dados.txt", "version.txt" }, Directory.GetFiles(appPath).Select(Path.GetFileName).OrderBy(f => f));
         Assert.Equal("antes", File.ReadAllText(Path.Combine(appPath, "dados.txt")));
         Assert.Equal("1.0", File.ReadAllText(Path.Combine(appPath, "version.txt")));
+        Assert.Equal(AppUpdateState.Failed, meio.State);
+        Assert.Equal(new[] { "Backups", "dados.txt" }, Directory.GetFileSystemEntries(meioPath).Select(Path.GetFileName).OrderBy(f => f));
     }
 
     [Fact]
@@ -102,14 +111,14 @@ public sealed class UpdateTests
         Directory.CreateDirectory(Path.Combine(windir, "System32"));
         var sc = Path.Combine(windir, "System32", "sc.exe");
         File.WriteAllText(sc, "#!/bin/sh\nexit 3\n");
+        System.Diagnostics.Process.Start("chmod", "+x " + sc)!.WaitForExit();
         Environment.SetEnvironmentVariable("windir", windir);
         try
         {
             var app = new AppInfo("Falha", "Falha", true) { InstallInfo = new InstallInfo { ServiceName = "Svc" } };
-            Chmod(sc);
             var error = await Assert.ThrowsAsync<InvalidOperationException>(() => new IisServiceManager(logService).StopAsync(app));
             Assert.Contains("sc.exe", error.Message);
-            Assert.Contains("3", error.Message);
+            Assert.Contains("código 3", error.Message);
         }
         finally
         {
@@ -134,8 +143,6 @@ public sealed class UpdateTests
             new IisServiceManager(logService), new ShortcutService(logService), new PermissionService(logService), logService);
         await new UpdateService(installer, logService).UpdateSelectedAsync(apps, progress, CancellationToken.None);
     }
-
-    private static void Chmod(string file) => System.Diagnostics.Process.Start("chmod", "+x " + file)!.WaitForExit();
 
     private sealed class Reports : IProgress<UpdateProgress>
     {
