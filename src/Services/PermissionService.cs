@@ -30,7 +30,7 @@ namespace DrariRio.Services
                     ApplyRootAccess(appPath, identity);
                     ApplyExistingChildrenAccess(appPath, identity);
                 }
-                logService.Info("Permissoes de escrita aplicadas a utilizadores na pasta: " + appPath);
+                logService.Info("Permissoes de leitura e execucao aplicadas a utilizadores na pasta: " + appPath);
             }
             catch (Exception ex)
             {
@@ -42,10 +42,9 @@ namespace DrariRio.Services
         {
             var rule = new FileSystemAccessRule(
                 identity,
-                FileSystemRights.ReadData | FileSystemRights.WriteData | FileSystemRights.AppendData |
-                FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes |
-                FileSystemRights.ExecuteFile | FileSystemRights.ReadAttributes | FileSystemRights.WriteAttributes |
-                FileSystemRights.Delete | FileSystemRights.ReadPermissions | FileSystemRights.Synchronize,
+                FileSystemRights.ReadData | FileSystemRights.ReadExtendedAttributes |
+                FileSystemRights.ExecuteFile | FileSystemRights.ReadAttributes |
+                FileSystemRights.ReadPermissions | FileSystemRights.Synchronize,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None,
                 AccessControlType.Allow);
@@ -59,10 +58,9 @@ namespace DrariRio.Services
         {
             var directoryRule = new FileSystemAccessRule(
                 identity,
-                FileSystemRights.ReadData | FileSystemRights.WriteData | FileSystemRights.AppendData |
-                FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes |
-                FileSystemRights.ExecuteFile | FileSystemRights.ReadAttributes | FileSystemRights.WriteAttributes |
-                FileSystemRights.Delete | FileSystemRights.ReadPermissions | FileSystemRights.Synchronize,
+                FileSystemRights.ReadData | FileSystemRights.ReadExtendedAttributes |
+                FileSystemRights.ExecuteFile | FileSystemRights.ReadAttributes |
+                FileSystemRights.ReadPermissions | FileSystemRights.Synchronize,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None,
                 AccessControlType.Allow);
@@ -83,10 +81,9 @@ namespace DrariRio.Services
 
             var fileRule = new FileSystemAccessRule(
                 identity,
-                FileSystemRights.ReadData | FileSystemRights.WriteData | FileSystemRights.AppendData |
-                FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes |
-                FileSystemRights.ExecuteFile | FileSystemRights.ReadAttributes | FileSystemRights.WriteAttributes |
-                FileSystemRights.Delete | FileSystemRights.ReadPermissions | FileSystemRights.Synchronize,
+                FileSystemRights.ReadData | FileSystemRights.ReadExtendedAttributes |
+                FileSystemRights.ExecuteFile | FileSystemRights.ReadAttributes |
+                FileSystemRights.ReadPermissions | FileSystemRights.Synchronize,
                 AccessControlType.Allow);
 
             foreach (var file in Directory.GetFiles(appPath, "*", SearchOption.AllDirectories))
