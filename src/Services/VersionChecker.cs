@@ -81,7 +81,7 @@ public sealed class VersionChecker
 
                 logService.Info($"{app.DisplayName}: pasta local={(app.ExistsLocally ? paths.GetApplicationPath(app.Id) : "não existe")}; versão instalada={(app.InstalledVersion?.ToString() ?? "sem version.txt")}; versão disponível={(app.AvailableVersion?.Number?.ToString() ?? "sem versão")}; estado={app.State}");
             }
-            catch (WebException exception) when (IsFtpFileUnavailable(exception))
+            catch (WebException exception) when (IsFtpFileUnavailable(exception) && app.AvailableVersion is null)
             {
                 app.State = app.ExistsLocally ? AppUpdateState.Installed : AppUpdateState.NotInstalled;
                 app.LastError = "Sem versions.xml no FTP";
