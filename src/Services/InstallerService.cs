@@ -89,7 +89,7 @@ namespace DrariRio.Services
                 RestorePreservedPaths(app, preservedPath, appPath);
 
                 File.WriteAllText(Path.Combine(appPath, "version.txt"), app.AvailableVersion.Number.ToString());
-                permissionService.GrantApplicationModifyAccess(appPath);
+                permissionService.GrantApplicationReadAndExecuteAccess(appPath);
                 shortcutService.CreateShortcuts(app, appPath);
                 app.InstalledVersion = app.AvailableVersion.Number;
                 app.ExistsLocally = true;

@@ -14,7 +14,7 @@ namespace DrariRio.Services
             this.logService = logService;
         }
 
-        public void GrantApplicationModifyAccess(string appPath)
+        public void GrantApplicationReadAndExecuteAccess(string appPath)
         {
             if (string.IsNullOrWhiteSpace(appPath) || !Directory.Exists(appPath)) return;
             try
