@@ -33,7 +33,7 @@ namespace DrariRio.Services
                     await installerService.InstallOrUpdateAsync(app, i, selected.Count, progress, cancellationToken);
                     logService.Info("Processo concluído para " + app.DisplayName + " com estado " + app.State);
                 }
-                catch (System.Exception ex) when (!cancellationToken.IsCancellationRequested)
+                catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
                 {
                     app.LastError = ex.Message;
                     logService.Error("Falha ao atualizar " + app.DisplayName, ex);
