@@ -42,9 +42,7 @@ namespace DrariRio.Services
         {
             var rule = new FileSystemAccessRule(
                 identity,
-                FileSystemRights.ReadData | FileSystemRights.ReadExtendedAttributes |
-                FileSystemRights.ExecuteFile | FileSystemRights.ReadAttributes |
-                FileSystemRights.ReadPermissions | FileSystemRights.Synchronize,
+                FileSystemRights.ReadAndExecute | FileSystemRights.Synchronize,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None,
                 AccessControlType.Allow);
@@ -58,9 +56,7 @@ namespace DrariRio.Services
         {
             var directoryRule = new FileSystemAccessRule(
                 identity,
-                FileSystemRights.ReadData | FileSystemRights.ReadExtendedAttributes |
-                FileSystemRights.ExecuteFile | FileSystemRights.ReadAttributes |
-                FileSystemRights.ReadPermissions | FileSystemRights.Synchronize,
+                FileSystemRights.ReadAndExecute | FileSystemRights.Synchronize,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None,
                 AccessControlType.Allow);
@@ -81,9 +77,7 @@ namespace DrariRio.Services
 
             var fileRule = new FileSystemAccessRule(
                 identity,
-                FileSystemRights.ReadData | FileSystemRights.ReadExtendedAttributes |
-                FileSystemRights.ExecuteFile | FileSystemRights.ReadAttributes |
-                FileSystemRights.ReadPermissions | FileSystemRights.Synchronize,
+                FileSystemRights.ReadAndExecute | FileSystemRights.Synchronize,
                 AccessControlType.Allow);
 
             foreach (var file in Directory.GetFiles(appPath, "*", SearchOption.AllDirectories))
